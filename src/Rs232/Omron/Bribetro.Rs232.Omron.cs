@@ -2,6 +2,7 @@ using System.IO.Ports;
 using System.Collections;
 using System.Text;
 using System.Windows.Forms;
+using Bribetro.Rs232Lib;
 
 namespace Bribetro.Rs232.Omron
 {
@@ -43,6 +44,49 @@ namespace Bribetro.Rs232.Omron
 	}
 
 	
+	/// <summary>
+	/// Line settings with the Host Link defaults: COM1, 9600 bps, 7 data bits, even parity,
+	/// 2 stop bits, unit 0, no header, CR terminator, text mode, event mode.
+	/// </summary>
+	public class ComParmClass:ComLib.CommBaseSettings
+	{
+		public int Port=1;
+		public int MachineNo=0;
+		public HeaderValue Header=HeaderValue.none;
+		public TerminatorValue Term=TerminatorValue.cr;
+		public BinaryModeValue BinaryMode=BinaryModeValue.textmode;
+		public ReadModeValue ReadMode=ReadModeValue.eventmode;
+
+		public ComParmClass(){
+			baudRate=9600;
+			dataBits=7;
+			parity=ParityValueInLib.even;
+			stopBits=StopBitValueInLib.two;
+		}
+
+		public void SetPort(){
+			portName="COM"+Port;
+		}
+
+		public void SetFlowControl(){
+			handshake=HandshakeValueInLib.none;
+		}
+	}
+
+	public class OmronLib
+	{
+		/// <summary>
+		/// Host Link FCS: the XOR of every character, as two uppercase hex digits.
+		/// </summary>
+		public static string calFCS(string data){
+			int fcs=0;
+			foreach(char c in data){
+				fcs^=c;
+			}
+			return (fcs&0xFF).ToString("X2");
+		}
+	}
+
 	public class OmronCmd
 	{
 		private Queue cmdList=new Queue();

@@ -39,6 +39,16 @@ namespace Bribetro.Rs232.Omron
 		}
 	}
 
+	/// <summary>
+	/// OmronCom 設定値が範囲外の時に発生
+	/// </summary>
+	public class ParamException:System.Exception
+	{
+		public ParamException(string message):base(message)
+		{
+		}
+	}
+
 	//------------------------------------------------------------------------
 	// EventArgs Class
 	//------------------------------------------------------------------------
@@ -84,6 +94,32 @@ namespace Bribetro.Rs232.Omron
 		public string RecValue
 		{
 			get{ return strRec; }
+		}
+	}
+
+	/// <summary>
+	/// com port error event data set class
+	/// エラーデータクラス 1:受信タイムアウト 2:受信データ異常
+	/// </summary>
+	public class ComErrEventArgs:System.EventArgs 
+	{
+		private int iCode;
+		private string sMsg;
+
+		public ComErrEventArgs(int code, string message)
+		{
+			iCode = code;
+			sMsg = message;
+		}
+
+		public int Code
+		{
+			get{ return iCode; }
+		}
+
+		public string Message
+		{
+			get{ return sMsg; }
 		}
 	}
 

@@ -65,7 +65,7 @@ namespace Bribetro.Rs232.Omron
 		{
 			// Framing is only applied when a header or terminator is set; otherwise the chunk is
 			// passed through as is.
-			if(RsParam.Header != HeaderValue.nonHeader || RsParam.Term != TerminatorValue.nonTerminator)
+			if(RsParam.Header != HeaderValue.none || RsParam.Term != TerminatorValue.none)
 			{
 				// Sized to the chunk; bufPtr can never exceed byteLen.
 				byte[] tempByte = new byte[c.Length];
@@ -92,7 +92,7 @@ namespace Bribetro.Rs232.Omron
 								headerFlag = true;
 							}
 							break;
-						case HeaderValue.nonHeader:
+						case HeaderValue.none:
 						default:
 							break;
 					}
@@ -132,7 +132,7 @@ namespace Bribetro.Rs232.Omron
 								termFlag = true;
 							}
 							break;
-						case TerminatorValue.nonTerminator:
+						case TerminatorValue.none:
 						default:
 							break;
 					}
@@ -154,7 +154,7 @@ namespace Bribetro.Rs232.Omron
 				// prefixed with them.
 				if(bufPtr > 0)
 				{
-					if(RsParam.Term == TerminatorValue.nonTerminator)
+					if(RsParam.Term == TerminatorValue.none)
 					{
 						OnComSub(tempByte, bufPtr, false);
 					}
@@ -176,7 +176,7 @@ namespace Bribetro.Rs232.Omron
 			string str;
 
 			//データを文字列に変換する
-			if(RsParam.BinaryMode == BinaryModeValue.enable)
+			if(RsParam.BinaryMode == BinaryModeValue.binarymode)
 			{
 				str = "";
 				for(int n=0; n<byteLen; n++)
@@ -194,7 +194,7 @@ namespace Bribetro.Rs232.Omron
 			#region Receive Event Off
 
 			//受信モードがバッファリングOFF
-			if(RsParam.ReadMode == ReadModeValue.bufferingOFF && !forceNoEvent)
+			if(RsParam.ReadMode == ReadModeValue.eventmode && !forceNoEvent)
 			{
 				// Prepends any text held back from an earlier partial frame before raising the
 				// event.
@@ -225,7 +225,7 @@ namespace Bribetro.Rs232.Omron
 
 			// In bufferingOFF mode data goes out through the OnCom event, so nothing is kept to
 			// read.
-			if(RsParam.ReadMode == ReadModeValue.bufferingOFF)
+			if(RsParam.ReadMode == ReadModeValue.eventmode)
 			{
 				return "";
 			}
@@ -258,7 +258,7 @@ namespace Bribetro.Rs232.Omron
 
 		public bool Send(string senddata)
 		{
-			if(RsParam.BinaryMode == BinaryModeValue.enable)
+			if(RsParam.BinaryMode == BinaryModeValue.binarymode)
 			{
 				// Hex pairs become bytes, e.g. "02AF" gives 0x02, 0xAF. An odd trailing digit is
 				// ignored, and non-hex text throws FormatException.
