@@ -223,7 +223,7 @@ namespace Bribetro.Rs232.Omron
 		{
 			string str = "";
 
-			// In bufferingOFF mode data goes out through the OnCom event, so nothing is kept to
+			// In eventmode data goes out through the OnCom event, so nothing is kept to
 			// read.
 			if(RsParam.ReadMode == ReadModeValue.eventmode)
 			{
