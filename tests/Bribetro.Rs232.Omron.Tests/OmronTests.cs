@@ -14,8 +14,12 @@ public class OmronTests
 		using (Omron omron = new Omron())
 		{
 			Wait.Open(omron);
+			omron.WriteDs(0, new long[] { 0x1234 });
 			omron.Close();
 			Assert.False(omron.Ready);
+			// A second session on the same line.
+			Wait.Open(omron);
+			Assert.Equal(new long[] { 0x1234 }, omron.ReadDs(0, 1));
 		}
 	}
 
