@@ -386,11 +386,13 @@ namespace Bribetro.Rs232.Omron
 				while(true)
 				{
 					eventTimeOut.WaitOne();
-					if(timerThread!=null)
+					// StartTimer nulls timerThread as it ends, so the field is read once.
+					Thread timer = timerThread;
+					if(timer!=null)
 					{
-						if(timerThread.IsAlive)
+						if(timer.IsAlive)
 						{
-							timerThread.Abort(this);
+							timer.Abort(this);
 						}
 						timerThread = null;
 					}
@@ -404,10 +406,11 @@ namespace Bribetro.Rs232.Omron
 			catch(ThreadAbortException){}
 			finally
 			{
-				if(timerThread!=null)
+				Thread timer = timerThread;
+				if(timer!=null)
 				{
-					timerThread.Abort(this);
-					timerThread.Join();
+					timer.Abort(this);
+					timer.Join();
 				}
 			}
 		}
