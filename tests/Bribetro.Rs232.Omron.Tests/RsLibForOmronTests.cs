@@ -72,6 +72,15 @@ public class RsLibForOmronTests
 			Assert.Equal("", rs.Read());
 			rs.Close();
 		}
+		// Read on the caller's thread while the receive thread appends: nothing is lost.
+		Feed feed = new Feed(new Sink());
+		feed.SetParamData(parm);
+		Thread rx = new Thread(() => { for (int i = 0; i < 100000; i++) feed.Rx("x"); });
+		rx.Start();
+		int got = 0;
+		while (rx.IsAlive)
+			got += feed.Read().Length;
+		Assert.Equal(100000, got + feed.Read().Length);
 	}
 
 	[Fact]
@@ -93,6 +102,13 @@ public class RsLibForOmronTests
 		feed.Rx("K\rL");
 		Assert.Equal(new[] { "AB", "CD", "EF", "GH\r\nIJ", "K\rL" }, sink.Got);
 		Assert.Equal("", feed.Read());
+		// Polling mode keeps every whole frame; a header drops only the unfinished one.
+		parm.ReadMode = ReadModeValue.pollingmode;
+		parm.Header = HeaderValue.stx;
+		parm.Term = TerminatorValue.etx;
+		feed.Rx("\u0002AB\u0003\u0002CD\u0003\u0002E");
+		feed.Rx("\u0002FG\u0003");
+		Assert.Equal("ABCDFG", feed.Read());
 	}
 
 	[Fact]

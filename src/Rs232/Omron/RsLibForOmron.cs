@@ -13,6 +13,10 @@ namespace Bribetro.Rs232.Omron
 		private Rec ParentClass;
 		private byte[] bytSendData;
 		private string ReceiveData = "";
+		// ReceiveData is replaced on every change, so it is guarded by this fixed object.
+		private object ReceiveLock = new object();
+		// Length of the unfinished frame's text at the end of ReceiveData.
+		private int PendingLen = 0;
 
 		public RsLibForOmron(Rec parent)
 		{
@@ -26,7 +30,11 @@ namespace Bribetro.Rs232.Omron
 		protected override void BeforeClose(bool error)
 		{
 			// Drops held text so it is not prepended to data after the port is reopened.
-			ReceiveData = "";
+			lock(ReceiveLock)
+			{
+				ReceiveData = "";
+				PendingLen = 0;
+			}
 		}
 
 		//--------------------------------------------------------
@@ -98,14 +106,15 @@ namespace Bribetro.Rs232.Omron
 					}
 
 					// A header byte starts a new frame: the partial bytes and any pending text
-					// from an unfinished frame are dropped. Header and terminator bytes are never
-					// stored.
+					// from an unfinished frame are dropped; whole frames kept for Read stay. Header
+					// and terminator bytes are never stored.
 					if(headerFlag)
 					{
 						bufPtr = 0;
-						lock(ReceiveData)
+						lock(ReceiveLock)
 						{
-							ReceiveData = "";
+							ReceiveData = ReceiveData.Substring(0, ReceiveData.Length - PendingLen);
+							PendingLen = 0;
 						}
 					}
 
@@ -200,19 +209,21 @@ namespace Bribetro.Rs232.Omron
 				// event.
 				if(ReceiveData.Length > 0)
 				{
-					lock(ReceiveData)
+					lock(ReceiveLock)
 					{
 						str = ReceiveData + str;
 						ReceiveData = "";
+						PendingLen = 0;
 					}
 				}
 				ParentClass.OnCom(str);
 			}
 			else
 			{
-				lock(ReceiveData)
+				lock(ReceiveLock)
 				{
 					ReceiveData += str;
+					PendingLen = forceNoEvent ? PendingLen + str.Length : 0;
 				}
 			}
 
@@ -230,10 +241,11 @@ namespace Bribetro.Rs232.Omron
 				return "";
 			}
 
-			lock(ReceiveData)
+			lock(ReceiveLock)
 			{
 				str = ReceiveData;
 				ReceiveData = "";
+				PendingLen = 0;
 			}
 
 			return str;
@@ -250,9 +262,10 @@ namespace Bribetro.Rs232.Omron
 
 		public void ClsReadBuffer()
 		{
-			lock(ReceiveData)
+			lock(ReceiveLock)
 			{
 				ReceiveData = "";
+				PendingLen = 0;
 			}
 		}
 
