@@ -72,7 +72,7 @@ public class RsLibForOmronTests
 			Assert.Equal("", rs.Read());
 			rs.Close();
 		}
-		// Read on the caller's thread while the receive thread appends: nothing is lost.
+		// Read on the caller's thread while the receive thread appends: nothing is lost or doubled.
 		Feed feed = new Feed(new Sink());
 		feed.SetParamData(parm);
 		Thread rx = new Thread(() => { for (int i = 0; i < 100000; i++) feed.Rx("x"); });
