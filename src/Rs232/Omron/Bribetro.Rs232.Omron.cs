@@ -113,8 +113,7 @@ namespace Bribetro.Rs232.Omron
 					cmd.Append("\r");
 				}				
 			}
-			string sentence=cmd.ToString();
-			cmdList.Enqueue(sentence);
+			cmdList.Enqueue(cmd.ToString());
 			
 		}
 		
@@ -132,8 +131,7 @@ namespace Bribetro.Rs232.Omron
 					cmd.Append("\r");
 				}				
 			}
-			string sentence=cmd.ToString();
-			cmdList.Enqueue(sentence);
+			cmdList.Enqueue(cmd.ToString());
 			
 		}
 		/// <summary>

@@ -54,7 +54,7 @@ namespace Bribetro.Rs232.Omron
 				{
 					cur2=cur;
 					val = (RecEventHandler)Delegate.Combine(cur2, value);
-					cur = System.Threading.Interlocked.CompareExchange(
+					cur = Interlocked.CompareExchange(
 						ref this.onRecEventHandler, val, cur2);
 				} 
 				while (cur!=cur2);
@@ -92,7 +92,7 @@ namespace Bribetro.Rs232.Omron
 				{
 					cur2=cur;
 					val = (RecExEventHandler)Delegate.Combine(cur2, value);
-					cur = System.Threading.Interlocked.CompareExchange(
+					cur = Interlocked.CompareExchange(
 						ref this.onRecExEventHandler, val, cur2);
 				} 
 				while (cur!=cur2);
@@ -128,7 +128,7 @@ namespace Bribetro.Rs232.Omron
                 {
                     cur2 = cur;
                     val = (ErrEvnetHandler)Delegate.Combine(cur2, value);
-                    cur = System.Threading.Interlocked.CompareExchange(
+                    cur = Interlocked.CompareExchange(
                         ref this.onErrEventHandler, val, cur2);
                 }
                 while (cur != cur2);
@@ -309,9 +309,7 @@ namespace Bribetro.Rs232.Omron
         {
             get
             {
-                Assembly Asm = Assembly.GetExecutingAssembly();
-                Version ver = Asm.GetName().Version;
-                return VERSION_INFO + ver;
+                return VERSION_INFO + Assembly.GetExecutingAssembly().GetName().Version;
             }
         }
 

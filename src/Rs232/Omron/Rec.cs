@@ -461,13 +461,12 @@ namespace Bribetro.Rs232.Omron
 							case "RJ":
 							case "RE":
 							{
-								int i;
 								// Values are four hex digits each; the integer division drops the
 								// trailing characters. For example, strData "00FF0012" plus 3 more
 								// characters gives 11 characters, which yields 255 and 18.
 								int dataCnt = strData.Length / 4;
 								retData = new long[dataCnt];
-								for(i=0; i<dataCnt; i++)
+								for(int i=0; i<dataCnt; i++)
 								{
 									retData[i] = Int64.Parse(strData.Substring(i * 4, 4), System.Globalization.NumberStyles.HexNumber);
 								}
@@ -476,10 +475,9 @@ namespace Bribetro.Rs232.Omron
 
 							case "RC":
 							{
-								int i;
 								int dataCnt = strData.Length / 4;
 								retData = new long[dataCnt];
-								for(i=0; i<dataCnt; i++)
+								for(int i=0; i<dataCnt; i++)
 								{
 									// Same four-character split but parsed as decimal: "0123"
 									// gives 123.
@@ -490,12 +488,11 @@ namespace Bribetro.Rs232.Omron
 
 							case "RG":
 							{
-								int i;
 								// One decimal digit per value, with the last three characters left
 								// out.
 								int dataCnt = strData.Length - 3;
 								retData = new long[dataCnt];
-								for(i=0; i<dataCnt; i++)
+								for(int i=0; i<dataCnt; i++)
 								{
 									retData[i] = Int64.Parse(strData.Substring(i, 1));
 								}
@@ -580,10 +577,9 @@ namespace Bribetro.Rs232.Omron
 			abortData.Append("XZ");
 			abortData.Append(OmronLib.calFCS(abortData.ToString()));
 			abortData.Append("*\r");
-			string sendData = abortData.ToString();
 			// Sent directly, bypassing the queue and the reply wait; the queue and gathered parts
 			// are then discarded.
-			Rs.Send(sendData);
+			Rs.Send(abortData.ToString());
 			cmdList.Cls();
 			bufferData = new StringBuilder();
 		}

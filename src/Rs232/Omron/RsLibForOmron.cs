@@ -4,7 +4,7 @@ using Bribetro.Rs232Lib;
 
 namespace Bribetro.Rs232.Omron
 {
-	public class RsLibForOmron:Bribetro.Rs232Lib.ComLib
+	public class RsLibForOmron:ComLib
 	{
 		//--------------------------------------------------------
 		// Private class component 内部クラス
@@ -50,13 +50,11 @@ namespace Bribetro.Rs232.Omron
 		// open parameter common setting
 		// Omron 電装用ドライバ パラメータ
 		//--------------------------------------------------------
-		protected override Bribetro.Rs232Lib.ComLib.CommBaseSettings CommSettings()
+		protected override ComLib.CommBaseSettings CommSettings()
 		{
-			ComParmClass parm;
-
 			// Default parameters are used when SetParamData was never called. OnRxStr, Send and
 			// Read read RsParam directly and need it set.
-			parm = RsParam ?? new ComParmClass();
+			ComParmClass parm = RsParam ?? new ComParmClass();
 
 			parm.SetFlowControl();
 
@@ -253,11 +251,7 @@ namespace Bribetro.Rs232.Omron
 
 		public long InBufferLen()
 		{
-			long len;
-
-			len = ReceiveData.Length;
-
-			return len;
+			return ReceiveData.Length;
 		}
 
 		public void ClsReadBuffer()
@@ -278,8 +272,7 @@ namespace Bribetro.Rs232.Omron
 				bytSendData = new byte[senddata.Length / 2];
 				for(int i=0; i < (senddata.Length / 2); i++)
 				{
-					string cache = senddata.Substring(i * 2, 2);
-					bytSendData[i] = Convert.ToByte(cache, 16);
+					bytSendData[i] = Convert.ToByte(senddata.Substring(i * 2, 2), 16);
 				}
 			}
 			else
