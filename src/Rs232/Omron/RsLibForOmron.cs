@@ -194,8 +194,7 @@ namespace Bribetro.Rs232.Omron
 			}
 			else
 			{
-				// Code page 0 is the system default ANSI code page, the same one Send uses.
-				str = Encoding.GetEncoding(0).GetString(c, 0, (int)byteLen);
+				str = Encoding.Default.GetString(c, 0, (int)byteLen);
 			}
 
 			#region Receive Event Off
@@ -277,7 +276,7 @@ namespace Bribetro.Rs232.Omron
 			}
 			else
 			{
-				bytSendData = Encoding.GetEncoding(0).GetBytes(senddata);
+				bytSendData = Encoding.Default.GetBytes(senddata);
 			}
 
 			return Send(bytSendData);
